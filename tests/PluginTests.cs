@@ -20,13 +20,14 @@ namespace PrimeChestSizes.Tests
         private const string Width = "prime.valheim.chestsizes.width";
         private const string Height = "prime.valheim.chestsizes.height";
         private readonly string home = Directory.GetCurrentDirectory();
+        private readonly string folder = Directory.CreateTempSubdirectory().FullName;
         private readonly TextWriter console = Console.Out;
         private readonly StringWriter log = new StringWriter();
         private Plugin plugin;
 
         public PluginTests()
         {
-            Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+            Directory.SetCurrentDirectory(folder);
             Console.SetOut(log);
         }
 
@@ -35,6 +36,7 @@ namespace PrimeChestSizes.Tests
             Stop();
             Console.SetOut(console);
             Directory.SetCurrentDirectory(home);
+            Directory.Delete(folder, true);
         }
 
         private void Start(string config = null)
