@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Text;
 using IniParser;
 using IniParser.Model;
 
@@ -61,7 +62,7 @@ namespace BepInEx.Configuration
                 output[entry.Section].AddKey(key);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            new FileIniDataParser().WriteFile(path, output);
+            new FileIniDataParser().WriteFile(path, output, new UTF8Encoding(false));
         }
 
         private static string Text(object value)
