@@ -14,7 +14,7 @@ if (args.Length != 1 || !File.Exists(args[0]))
     return 1;
 }
 var plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-var chests = new List<(string Prefab, Container Container)>();
+var world = new List<string>();
 foreach (var line in File.ReadAllLines(args[0]).Where(line => line.Trim() != ""))
 {
     var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -33,17 +33,12 @@ foreach (var line in File.ReadAllLines(args[0]).Where(line => line.Trim() != "")
     // Spawned as the game does: the network view holds the world record before the chest wakes.
     var chest = new GameObject(words[0] + "(Clone)");
     chest.AddComponent<ZNetView>().m_zdo = zdo;
-    chests.Add((words[0], chest.AddComponent<Container>()));
-}
-var world = new List<string>();
-foreach (var (prefab, container) in chests)
-{
+    var container = chest.AddComponent<Container>();
     var inventory = container.m_inventory;
     var slots = string.Join(" ", inventory.GetAllItems().Select(item => item.m_gridPos.x + "," + item.m_gridPos.y));
-    Console.WriteLine(prefab + ": container " + container.m_width + "x" + container.m_height + ", inventory " + inventory.m_width + "x" + inventory.m_height + ", items " + slots);
+    Console.WriteLine(words[0] + ": container " + container.m_width + "x" + container.m_height + ", inventory " + inventory.m_width + "x" + inventory.m_height + ", items " + slots);
     container.Save();
-    var zdo = ((ZNetView)container.GetComponent(typeof(ZNetView))).GetZDO();
-    world.Add(string.Join(" ", new[] { prefab }.Concat(zdo.m_ints.Select(pair => pair.Key + "=" + pair.Value)).Concat(zdo.m_items.Select(slot => slot.x + "," + slot.y))));
+    world.Add(string.Join(" ", new[] { words[0] }.Concat(zdo.m_ints.Select(pair => pair.Key + "=" + pair.Value)).Concat(zdo.m_items.Select(slot => slot.x + "," + slot.y))));
 }
 File.WriteAllLines(args[0], world);
 UnityEngine.Object.Destroy(plugin);

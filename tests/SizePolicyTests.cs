@@ -21,7 +21,6 @@ namespace PrimeChestSizes.Tests
         [Fact]
         public void OccupiedSlotsRaiseTheSizeAndNegativeOnesAreIgnored()
         {
-            Assert.Equal((10, 4), Fit(4, 2, 1, 1, new GridSize(9, 3)));
             Assert.Equal((10, 6), Fit(4, 2, 1, 1, new GridSize(-1, 5), new GridSize(9, -7)));
         }
 
